@@ -665,11 +665,12 @@ static double level(dev *d, int units, const stats *s, unsigned t)
 {
     int lo = units ? (s->lo > d->agc_min ? s->lo : d->agc_min) : d->range_min;
     int hi = units ? (s->hi < d->agc_max ? s->hi : d->agc_max) : d->range_max;
-    double l = ((double)t - lo) / (hi - lo);
+    double l;
     if (hi <= lo)
         return 0;
     if (units == 1)
         return (double)s->at_or_below[t] / s->n;
+    l = ((double)t - lo) / (hi - lo);
     return l < 0 ? 0 : l > 1 ? 1 : l;
 }
 
