@@ -42,6 +42,14 @@ static const char *const messages[] = {
 };
 
 #define MAX_DEVS 16
+/* As in Const.cs */
+#define OWDECODE_RANGE_MIN_TEMP_DEFAULT 28914
+#define OWDECODE_RANGE_MAX_TEMP_DEFAULT 32114
+#define OWDECODE_NOISE_FILTER_THRESHOLD_DEFAULT 50
+#define OWDECODE_NOISE_FILTER_THRESHOLD_MIN 1
+#define OWDECODE_NOISE_FILTER_THRESHOLD_MAX 100
+#define OWLIFT_TYPE_A_PID 0x2300
+#define OWLIFT_TYPE_B_PID 0x2301
 #define ALWAYS_ON 0x1
 #define VENDOR_ID 0x0abc
 #define RELEASE_NUMBER 0x0100
@@ -165,8 +173,9 @@ static dev *new_dev(int pos, char kind, int w, int h, int lines)
 {
     dev *d = calloc(1, sizeof *d);
     d->pos = pos; d->kind = kind; d->w = w; d->h = h; d->lines = lines;
-    d->noise_threshold = 50;
-    d->range_min = 28914; d->range_max = 32114; d->agc_max = 65535;
+    d->noise_threshold = OWDECODE_NOISE_FILTER_THRESHOLD_DEFAULT;
+    d->range_min = OWDECODE_RANGE_MIN_TEMP_DEFAULT; d->range_max = OWDECODE_RANGE_MAX_TEMP_DEFAULT;
+    d->agc_max = 65535;
     d->speed = 1.0;
     pthread_mutex_init(&d->mu, NULL);
     pthread_cond_init(&d->cv, NULL);
@@ -252,7 +261,7 @@ int OwLib_GetDisconnected(dev *d) { return gone(d); }
 uint32_t OwLib_GetLibVersion(void) { return LIB_VERSION; }
 uint16_t OwLib_GetSupportedFWVersion(void) { return FIRMWARE_VERSION; }
 uint16_t OwLib_GetVendorID(dev *d) { return VENDOR_ID; }
-uint16_t OwLib_GetProductID(dev *d) { return d->kind == 'A' ? 0x2300 : 0x2301; }
+uint16_t OwLib_GetProductID(dev *d) { return d->kind == 'A' ? OWLIFT_TYPE_A_PID : OWLIFT_TYPE_B_PID; }
 uint16_t OwLib_GetReleaseNumber(dev *d) { return RELEASE_NUMBER; }
 uint16_t OwLib_GetFirmwareVersion(dev *d) { return FIRMWARE_VERSION; }
 uint16_t OwLib_GetFrameWidth(dev *d) { return d->w; }
@@ -380,7 +389,8 @@ int OwLib_GetNoiseFilterThreshold(dev *d) { return d->noise_threshold; }
 
 void OwLib_SetNoiseFilterThreshold(dev *d, int threshold)
 {
-    d->noise_threshold = threshold < 1 ? 1 : threshold > 100 ? 100 : threshold;
+    d->noise_threshold = threshold < OWDECODE_NOISE_FILTER_THRESHOLD_MIN ? OWDECODE_NOISE_FILTER_THRESHOLD_MIN
+        : threshold > OWDECODE_NOISE_FILTER_THRESHOLD_MAX ? OWDECODE_NOISE_FILTER_THRESHOLD_MAX : threshold;
 }
 
 void OwLib_SetWindowCorrection(dev *d, int type, int reserved)
