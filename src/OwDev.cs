@@ -431,7 +431,7 @@ namespace OWLIFT
 			// The delegate must be stored in the field before it is handed to native code. A
 			// temporary here could be collected while capture is still running.
 			m_capProcPriv = new PrivCaptureProc(PrivCaptureProcHandler);
-			OwLib_CaptureSetup(m_ndev, frameRate, m_capProcPriv, null);
+			ToException(OwLib_CaptureSetup(m_ndev, frameRate, m_capProcPriv, null));
 		}
 		public void CaptureStart()
 		{ ToException(OwLib_CaptureStart(m_ndev)); }
@@ -527,7 +527,7 @@ namespace OWLIFT
 		public void FileWritePassiveSetup(string filePath, int frameRateNumerator, int frameRateDenominator)
 		{ ToException(OwLib_FileWritePassiveSetup(m_ndev, filePath, frameRateNumerator, frameRateDenominator)); }
 		public unsafe void FileWritePassiveAdd(byte[] buf)
-		{ fixed (byte* bufp = buf) OwLib_FileWritePassiveAdd(m_ndev, bufp, (uint)buf.Length); }
+		{ fixed (byte* bufp = buf) ToException(OwLib_FileWritePassiveAdd(m_ndev, bufp, (uint)buf.Length)); }
 
 		/// <summary>
 		/// Called by the native library when file playback ends. It forwards the call only if a

@@ -75,6 +75,7 @@ namespace OWLIFT.Tests
             m_dev.FileWritePassiveSetup(m_path, 10, 1);
             for (int i = 0; i < 3; i++)
                 m_dev.FileWritePassiveAdd(frame);
+            Assert.Equal(OwStatus.INVALID_VALUE, Assert.Throws<OwException>(() => m_dev.FileWritePassiveAdd(new byte[2])).Status);
             m_dev.FileWriteStop();
             OwDev player = Open();
 
