@@ -285,8 +285,7 @@ namespace OWLIFT
 			OwHostErrorCode he = OwHostErrorCode.OK;
 			// The caller's capture filter is passed through as a raw pointer. The returned OwDev
 			// owns the new device handle.
-			void *baseFilterp = baseFilter.ToPointer();
-			OwStatus st = OwLib_GetDeviceByCaptureFilter(baseFilterp, &dev, &he);
+			OwStatus st = OwLib_GetDeviceByCaptureFilter(baseFilter.ToPointer(), &dev, &he);
 			if (st != OwStatus.OK)
 				ToExceptionStatic(st, he);
 			return new OwDev(dev);
@@ -361,8 +360,7 @@ namespace OWLIFT
 		unsafe static String GetErrorMessage(OwStatus st)
 		{
 			sbyte* msgp = OwLib_GetErrorMessage(st);
-			string msg = new String(msgp);
-			return msg;
+			return new String(msgp);
 		}
 		/// <summary>
 		/// The native filter pointer is a COM IUnknown. Marshal.GetObjectForIUnknown wraps it in a
